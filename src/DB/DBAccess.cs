@@ -6,6 +6,7 @@ using MongoDB.Bson;
 using MongoDB.Driver;
 using System.Collections.Generic;
 using System.Linq;
+using SortDirection = AppMsg.SortDirection;
 
 namespace GALLANIX.Util.Discussion.DB
 {
