@@ -12,12 +12,12 @@ namespace GALLANIX.Util.Discussion
         /// Defaults return only top-level comments, with every page and reply included;
         /// int.MaxValue for lastCommentId means no paging cursor.
         /// </summary>
-        Discussion.Model.Discussion GetDiscussionByEntity(int entityType, string entityGuid, int depth = 1, int pageSize = int.MaxValue, int lastCommentId = int.MaxValue, int nbReplies = int.MaxValue, SortDirection sortDir = SortDirection.Ascending);
+        Discussion.Model.Discussion GetDiscussionByEntity(int entityType, string entityGuid, int depth = 1, int pageSize = int.MaxValue, int lastCommentId = int.MaxValue, int nbReplies = int.MaxValue, SortDirection sortDir = SortDirection.SORT_DIR_DESC);
         /// <summary>
         /// Unlike the lookup by entity, depth defaults to int.MaxValue here, so the whole reply
         /// tree comes back unless a limit is given.
         /// </summary>
-        Discussion.Model.Discussion GetDiscussion(int discussionId, int depth = int.MaxValue, int pageSize = int.MaxValue, int lastCommentId = int.MaxValue, int nbReplies = int.MaxValue, SortDirection sortDir = SortDirection.Ascending);
+        Discussion.Model.Discussion GetDiscussion(int discussionId, int depth = int.MaxValue, int pageSize = int.MaxValue, int lastCommentId = int.MaxValue, int nbReplies = int.MaxValue, SortDirection sortDir = SortDirection.SORT_DIR_DESC);
         Discussion.Model.Discussion GetDiscussion(string entityGuid, int entityType);
         Comment GetComment(int discussionId, int commentId);
         List<Comment> GetComments(int discussionId, bool newestFirst, int lastCommentId, int limit = 10, int nbReplies = 5);

@@ -194,8 +194,7 @@ namespace GALLANIX.Util.Discussion.DB
 		{
 			// Top-level page filter: a comment qualifies when ReplyId is null and its id lies past
 			// startCommentId (below it for Desc, above it for Asc), or when ReplyId is 0, which is
-			// never cursor-filtered. With the default startCommentId of 0 and Desc order, only
-			// ReplyId 0 comments can pass, since no stored id is below 1.
+			// never cursor-filtered.
 			var filteredComments = (sortDir != SortDirection.Desc) ? comments.Where(c => (c.CommentId > startCommentId && c.ReplyId == null) || c.ReplyId == 0).OrderBy(c => c.Created) :
 				comments.Where(c => (c.CommentId < startCommentId && c.ReplyId == null) || c.ReplyId == 0).OrderByDescending(c => c.Created);
 			List<Comment> retVal = new List<Comment>();
@@ -247,7 +246,7 @@ namespace GALLANIX.Util.Discussion.DB
 		}
 
 		public Model.Discussion GetDiscussion(int discussionId, int depth = 1,
-			int pageSize = 10, int startCommentId = 0,
+			int pageSize = 10, int startCommentId = int.MaxValue,
 			int nbReplies = 5, SortDirection sortDir = SortDirection.Desc)
 		{
 			Model.Discussion retVal = GetDiscussionFromDB(discussionId);
@@ -520,12 +519,11 @@ namespace GALLANIX.Util.Discussion.DB
 			// Only the matched comment is removed; its replies stay in the list.
 			discussion.Comments.Remove(comment);
 			int nbComments = discussion.NbComments;
-			// Reply handling keys on ParentComment, while AddComment links replies through
-			// ReplyId. A comment with no ParentComment set is treated as top-level and decrements
-			// NbComments.
-			if (comment.ParentComment != null && comment.ParentComment.CommentId > 0)
+			// A reply, linked through ReplyId as AddComment does, decrements its parent's NbReplies;
+			// a top-level comment decrements NbComments.
+			if (comment.ReplyId > 0)
 			{
-				Comment parent = discussion.Comments.Where(c => c.CommentId == comment.ParentComment.CommentId)?.FirstOrDefault();
+				Comment parent = discussion.Comments.Where(c => c.CommentId == comment.ReplyId)?.FirstOrDefault();
 				if (parent != null)
 				{
 					parent.NbReplies = parent.NbReplies - 1;
