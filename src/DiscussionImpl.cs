@@ -224,8 +224,15 @@ namespace GALLANIX.Util.Discussion
 
         public bool DeleteComment(int discussionId, int commentId)
         {
+            UserEntity loggedInUser = null;
+            this.WebSessionInfo.GetLoggedInUserInfo(ref loggedInUser);
             try
             {
+                // As for an edit, another user's comment is refused; an unknown one gives false.
+                if (dataAccessLayer.GetComment(discussionId, commentId) != null && !dataAccessLayer.CanUserEditComment(loggedInUser.userId, discussionId, commentId))
+                {
+                    throw new UnauthorizedAccessException("User does not have right to delete this comment");
+                }
                 return dataAccessLayer.DeleteComment(discussionId, commentId);
             }
             catch (SocketException ex)

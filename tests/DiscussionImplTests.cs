@@ -63,6 +63,22 @@ namespace DiscussionTests
             return added;
         }
 
+        // Runs work(call number) on several threads at once, each round started together.
+        public static void Concurrently(int threadCount, int rounds, Action<int> work)
+        {
+            var barrier = new Barrier(threadCount);
+            List<Thread> threads = Enumerable.Range(0, threadCount).Select(t => new Thread(() =>
+            {
+                for (int i = 0; i < rounds; i++)
+                {
+                    barrier.SignalAndWait();
+                    work(t * rounds + i);
+                }
+            })).ToList();
+            threads.ForEach(t => t.Start());
+            threads.ForEach(t => t.Join());
+        }
+
         public static int[] Ids(IEnumerable<Comment> comments)
         {
             return comments.Select(c => c.CommentId).ToArray();
@@ -174,6 +190,8 @@ namespace DiscussionTests
             Assert.Equal(Host.Ids(top[1], top[0]), Host.Ids(api.GetDiscussionByEntity(1, created.EntityGUID).Comments));
             Assert.Equal(Host.Ids(top[1], top[0]), Host.Ids(api.GetDiscussion(created.DiscussionId).Comments));
             Assert.Equal(Host.Ids(top[1], top[0]), Host.Ids(api.GetDiscussion(created.EntityGUID, 1).Comments));
+            Assert.Equal(Host.Ids(top[1], top[0]), Host.Ids(new DBAccess().GetDiscussionByEntity(1, created.EntityGUID).Comments));
+            Assert.Null(api.GetDiscussion("unknown", 1));
         }
 
         [Fact]
@@ -205,6 +223,8 @@ namespace DiscussionTests
             Assert.Equal(Host.Ids(reply), Host.Ids(next[0].Replies));
             Assert.Equal(Host.Ids(top[1], top[2]), Host.Ids(impl.GetComments(id, false, top[0].CommentId, 5)));
             Assert.Equal(Host.Ids(top), Host.Ids(impl.GetComments(created.EntityGUID, 1, false, 0)));
+            Assert.Empty(impl.GetComments(-1, true, int.MaxValue));
+            Assert.Empty(impl.GetComments("unknown", 1, true, int.MaxValue));
         }
 
         [Fact]
@@ -217,8 +237,9 @@ namespace DiscussionTests
             DateTime middle = impl.GetComment(id, top[1].CommentId).Created.Value;
 
             Assert.Equal(Host.Ids(top[0]), Host.Ids(impl.GetComments(id, true, middle)));
-            Assert.Equal(Host.Ids(top[1], top[2]), Host.Ids(impl.GetComments(id, false, middle)));
+            Assert.Equal(Host.Ids(top[2]), Host.Ids(impl.GetComments(id, false, middle)));
             Assert.Equal(Host.Ids(top[2], top[1]), Host.Ids(impl.GetComments(created.EntityGUID, 1, true, DateTime.UtcNow.AddMinutes(1), 2)));
+            Assert.Empty(impl.GetComments(-1, true, DateTime.UtcNow));
         }
 
         [Fact]
@@ -234,6 +255,7 @@ namespace DiscussionTests
             Assert.Equal(Host.Ids(replies[1]), Host.Ids(impl.GetReplies(id, top.CommentId, replies[2].CommentId, 10, 1)));
             Assert.Equal(Host.Ids(replies[1], replies[2]), Host.Ids(api.GetReplies(id, top.CommentId, replies[0].CommentId)));
             Assert.Null(impl.GetReplies(id, replies[0].CommentId, int.MaxValue));
+            Assert.Null(impl.GetReplies(-1, top.CommentId, int.MaxValue));
         }
 
         [Fact]
@@ -273,6 +295,13 @@ namespace DiscussionTests
             Assert.Equal(1, impl.GetComment(id, reply.CommentId).NbReplies);
             Assert.NotNull(impl.GetComment(id, nested.CommentId).Created);
             Assert.Null(impl.AddComment(-1, new Comment()));
+
+            var added = new System.Collections.Concurrent.ConcurrentBag<Comment>();
+            Host.Concurrently(8, 4, n => added.Add(impl.AddComment(id, new Comment { ReplyId = n % 2 == 0 ? null : top.CommentId })));
+            Assert.Equal(32, Host.Ids(added).Distinct().Count());
+            Assert.Equal(17, impl.GetDiscussion(id).NbComments);
+            Assert.Equal(17, impl.GetComment(id, top.CommentId).NbReplies);
+            Assert.All(added, c => Assert.NotNull(impl.GetComment(id, c.CommentId)));
         }
 
         [Fact]
@@ -289,6 +318,20 @@ namespace DiscussionTests
             DiscussionImpl other = Host.Start(8);
             Assert.Throws<UnauthorizedAccessException>(() => other.EditComment(id, comment.CommentId, "not mine"));
             Assert.Equal("edited", impl.GetComment(id, comment.CommentId).Content);
+
+            var added = new System.Collections.Concurrent.ConcurrentBag<Comment>();
+            Host.Concurrently(4, 5, n =>
+            {
+                if (n % 2 == 0)
+                {
+                    impl.EditComment(id, comment.CommentId, "edited " + n);
+                }
+                else
+                {
+                    added.Add(impl.AddComment(id, new Comment { UserId = 7 }));
+                }
+            });
+            Assert.All(added, c => Assert.NotNull(impl.GetComment(id, c.CommentId)));
         }
 
         [Fact]
@@ -309,6 +352,13 @@ namespace DiscussionTests
             Assert.Equal(0, new DBAccess().Comments.CountDocuments(c => c.CommentId == top[1].CommentId));
             Assert.False(impl.DeleteComment(id, top[1].CommentId));
             Assert.False(impl.DeleteComment(-1, top[0].CommentId));
+            Assert.Throws<UnauthorizedAccessException>(() => Host.Start(8).DeleteComment(id, top[0].CommentId));
+            Assert.NotNull(impl.GetComment(id, top[0].CommentId));
+
+            List<Comment> more = Host.Add(impl, id, 20);
+            Host.Concurrently(4, 5, n => impl.DeleteComment(id, more[n].CommentId));
+            Assert.All(more, c => Assert.Null(impl.GetComment(id, c.CommentId)));
+            Assert.Equal(1, impl.GetDiscussion(id).NbComments);
         }
     }
 

@@ -4,6 +4,7 @@ using GALLANIX.WebServer.Handlers;
 using GALLANIX.WebServer.Services;
 using MongoDB.Bson;
 using MongoDB.Driver;
+using MongoDB.Driver.Linq;
 using System.Collections.Generic;
 using System.Linq;
 using SortDirection = AppMsg.SortDirection;
@@ -81,7 +82,7 @@ namespace GALLANIX.Util.Discussion.DB
 		}
 
 		public Model.Discussion GetDiscussionByEntity(int entityType, string entityGUID, int depth = 1,
-			int pageSize = 10, int startCommentId = 0,
+			int pageSize = 10, int startCommentId = int.MaxValue,
 			int nbReplies = 5, SortDirection sortDir = SortDirection.Desc)
 		{
 			DiscussionEntityRelation discEntityRelation = null;
@@ -103,34 +104,16 @@ namespace GALLANIX.Util.Discussion.DB
 		// Helper function to get the next available element in a model. Example Discussion and Comment
 		private int GetNextUniqueId(string modelName)
 		{
-			// Ids start at 1 for each model name. The first call inserts the counter document with
-			// UniqueId 1 and returns 1; later calls increment it and return the value read before
-			// the increment plus one.
-			int retVal = 1;
+			// Ids start at 1 for each model name. The $inc and the read of its result are one
+			// round trip, which inserts the counter document with UniqueId 1 on the first call, so
+			// concurrent callers get distinct ids.
 			var filter = Builders<ModelIdentifier>.Filter.Where((d) => d.ModelName.Equals(modelName));
 			var updates = Builders<ModelIdentifier>.Update;
 
-			// The read and the $inc are two separate round trips, so two concurrent callers can
-			// read the same UniqueId and return the same id.
-			var found = ModelIds.Find(filter);
-			ModelIdentifier modelId = null;
-			if (found != null && found.CountDocuments() > 0)
-			{
-				modelId = found.ToEnumerable().ElementAt(0);
-			}
-
-			if (modelId != null)
-			{
-				var updateQuery = updates.Inc((m) => m.UniqueId, 1);
-				ModelIds.UpdateOne(filter, updateQuery);
-				retVal = modelId.UniqueId + 1;
-			}
-			else
-			{
-				modelId = new ModelIdentifier() { UniqueId = retVal, ModelName = modelName, _id = ObjectId.GenerateNewId() };
-				ModelIds.InsertOne(modelId);
-			}
-			return retVal;
+			var updateQuery = updates.Inc((m) => m.UniqueId, 1);
+			var options = new FindOneAndUpdateOptions<ModelIdentifier> { IsUpsert = true, ReturnDocument = ReturnDocument.After };
+			ModelIdentifier modelId = ModelIds.FindOneAndUpdate(filter, updateQuery, options);
+			return modelId.UniqueId;
 		}
 
 		public Model.Discussion CreateDiscussion(Model.Discussion discussion)
@@ -189,7 +172,7 @@ namespace GALLANIX.Util.Discussion.DB
 		}
 
 		private List<Comment> CreateTreeOfComments(List<Comment> comments, int depth, int pageSize = 10,
-			int startCommentId = 0, int nbReplies = 5,
+			int startCommentId = int.MaxValue, int nbReplies = 5,
 			SortDirection sortDir = SortDirection.Desc)
 		{
 			// Top-level page filter: a comment qualifies when ReplyId is null and its id lies past
@@ -287,8 +270,11 @@ namespace GALLANIX.Util.Discussion.DB
 		{
 			Model.Discussion retVal = GetDiscussionFromDB(discussionId);
 
-			// Throws when the discussion is missing or inactive, because retVal is used without a
-			// null check.
+			// A missing or inactive discussion has no comments.
+			if (retVal == null)
+			{
+				return new List<Comment>();
+			}
 			var source = (newestFirst) ? retVal.Comments.Where((c) => (c.CommentId < lastCommentId && c.ReplyId == null) || c.ReplyId == 0)
 				.OrderByDescending(c => c.Created).Take(limit)
 				: retVal.Comments.Where((c) => (c.CommentId > lastCommentId && c.ReplyId == null) || c.ReplyId == 0)
@@ -308,10 +294,14 @@ namespace GALLANIX.Util.Discussion.DB
 		{
 			Model.Discussion retVal = GetDiscussionFromDB(discussionId);
 
+			if (retVal == null)
+			{
+				return new List<Comment>();
+			}
 			var source = (newestFirst) ?
 				retVal.Comments.Where((c) => c.Created < lastCommetTimestamp && c.ReplyId == null)
 				.OrderByDescending(c => c.Created).Take(limit)
-				: retVal.Comments.Where((c) => c.Created >= lastCommetTimestamp && c.ReplyId == null)
+				: retVal.Comments.Where((c) => c.Created > lastCommetTimestamp && c.ReplyId == null)
 				.OrderBy(c => c.Created).Take(limit);
 
 			List<Comment> comments = new List<Comment>();
@@ -328,6 +318,11 @@ namespace GALLANIX.Util.Discussion.DB
 		{
 			Model.Discussion retVal = GetDiscussionFromDB(discussionId);
 
+			// Like a comment without replies, a missing or inactive discussion gives null.
+			if (retVal == null)
+			{
+				return null;
+			}
 			var sourceComments = sortDir == SortDirection.Desc ? retVal.Comments.Where((c) => c.CommentId < lastCommentId && c.ReplyId != null && c.ReplyId == commentId)
 				.OrderByDescending(c => c.Created) : retVal.Comments.Where((c) => c.CommentId > lastCommentId && c.ReplyId != null && c.ReplyId == commentId)
 				.OrderBy(c => c.Created);
@@ -401,10 +396,13 @@ namespace GALLANIX.Util.Discussion.DB
 			}
 
 			int nbComments = discussion.NbComments;
+			var filter = Builders<Model.Discussion>.Filter.Eq(d => d.DiscussionId, discussionId);
+			UpdateDefinition<Model.Discussion> updateQuery = Builders<Model.Discussion>.Update.Push(d => d.Comments, comment);
 			// The new discussion
 			if (discussion.Comments == null)
 			{
 				discussion.Comments = new List<Comment> { comment };
+				updateQuery = Builders<Model.Discussion>.Update.Set(d => d.Comments, discussion.Comments);
 			}
 			// Adding a reply to an existing comment
 			else if (comment.ReplyId.HasValue && comment.ReplyId.Value > 0)
@@ -418,6 +416,8 @@ namespace GALLANIX.Util.Discussion.DB
 				{
 					comment.Depth = parent.Depth + 1;
 					parent.NbReplies = parent.NbReplies + 1;
+					var parentFilter = filter & Builders<Model.Discussion>.Filter.ElemMatch(d => d.Comments, c => c.CommentId == parent.CommentId);
+					Discussions.UpdateOne(parentFilter, Builders<Model.Discussion>.Update.Inc(d => d.Comments.FirstMatchingElement().NbReplies, 1));
 				}
 				discussion.Comments.Add(comment);
 			}
@@ -428,12 +428,9 @@ namespace GALLANIX.Util.Discussion.DB
 			}
 
 
-			// Add the comment to the discussion
-			var filter = Builders<Model.Discussion>.Filter.Eq(d => d.DiscussionId, discussionId);
-			// The whole Comments array is rewritten from this in-memory copy, so a concurrent
-			// writer's changes made between the read and this update are lost.
-			var updateQuery = Builders<Model.Discussion>.Update.Set(d => d.Comments, discussion.Comments).Set(d => d.NbComments, nbComments);
-			Discussions.UpdateOne(filter, updateQuery);
+			// Add the comment to the discussion. The comment is pushed and the counts incremented in
+			// the stored document, so what concurrent writers change meanwhile is kept.
+			Discussions.UpdateOne(filter, updateQuery.Inc(d => d.NbComments, nbComments - discussion.NbComments));
 
 			// Create the comment itself
 			Comments.InsertOne(comment);
@@ -484,8 +481,10 @@ namespace GALLANIX.Util.Discussion.DB
 			var updateQuery = Builders<Comment>.Update.Set(c => c.Content, content).Set(c => c.Modified, System.DateTime.UtcNow);
 			Comments.UpdateOne(filter, updateQuery);
 
-			var discFilter = Builders<Model.Discussion>.Filter.Eq(d => d.DiscussionId, discussionId);
-			var discUpdateQuery = Builders<Model.Discussion>.Update.Set(d => d.Comments, discussion.Comments);
+			// Only the edited comment's copy in the discussion is set, so other comments that
+			// concurrent writers change meanwhile are kept.
+			var discFilter = Builders<Model.Discussion>.Filter.Eq(d => d.DiscussionId, discussionId) & Builders<Model.Discussion>.Filter.ElemMatch(d => d.Comments, c => c.CommentId == commentId);
+			var discUpdateQuery = Builders<Model.Discussion>.Update.Set(d => d.Comments.FirstMatchingElement().Content, content).Set(d => d.Comments.FirstMatchingElement().Modified, com.Modified);
 			Discussions.UpdateOne(discFilter, discUpdateQuery);
 
 			return com;
@@ -527,6 +526,8 @@ namespace GALLANIX.Util.Discussion.DB
 				if (parent != null)
 				{
 					parent.NbReplies = parent.NbReplies - 1;
+					var parentFilter = Builders<Model.Discussion>.Filter.Eq(d => d.DiscussionId, discussionId) & Builders<Model.Discussion>.Filter.ElemMatch(d => d.Comments, c => c.CommentId == parent.CommentId);
+					Discussions.UpdateOne(parentFilter, Builders<Model.Discussion>.Update.Inc(d => d.Comments.FirstMatchingElement().NbReplies, -1));
 				}
 			}
 			else
@@ -534,8 +535,10 @@ namespace GALLANIX.Util.Discussion.DB
 				nbComments--;
 			}
 
+			// The comment is pulled and the count decremented in the stored document, so what
+			// concurrent writers change meanwhile is kept.
 			var filter = Builders<Model.Discussion>.Filter.Eq(d => d.DiscussionId, discussionId);
-			var setQuery = Builders<Model.Discussion>.Update.Set(d => d.Comments, discussion.Comments).Set(d => d.NbComments, nbComments);
+			var setQuery = Builders<Model.Discussion>.Update.PullFilter(d => d.Comments, c => c.CommentId == commentId).Inc(d => d.NbComments, nbComments - discussion.NbComments);
 			Discussions.UpdateMany(filter, setQuery);
 
 			// Remove the comment itself
@@ -548,8 +551,12 @@ namespace GALLANIX.Util.Discussion.DB
 		{
 			var filter = Builders<Model.Discussion>.Filter.Where((d) => d.EntityGUID == entityGuid && d.EntityType == entityType);
 			Model.Discussion discussion = Discussions.Find(filter).ToList().LastOrDefault();
-			// Throws when no discussion matches, since discussion is dereferenced before any null
-			// check. Setting Comments here changes only the local object, not the stored document.
+			// 0, which no discussion has, when none matches. Setting Comments here changes only the
+			// local object, not the stored document.
+			if (discussion == null)
+			{
+				return 0;
+			}
 			if (discussion.Comments == null)
 			{
 				discussion.Comments = new HashSet<Comment>();

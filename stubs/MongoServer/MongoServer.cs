@@ -1,8 +1,9 @@
 // Small working stand-in for a MongoDB server, which cannot be had here: an in-memory store of
 // documents per database and collection that answers, on loopback, the wire-protocol messages
 // (OP_QUERY, OP_MSG) and the commands that the discussion back end's calls send through the
-// official driver: hello, find, insert, update ($set, $inc), delete and the count aggregate.
-// Filters are equalities on top-level fields. No auth, indexes, sessions or persistence.
+// official driver: hello, find, insert, update and findAndModify ($set, $inc, $push, $pull, and
+// the positional "$" of an $elemMatch filter), delete and the count aggregate. Filters are
+// equalities on top-level fields and $elemMatch. No auth, indexes, sessions or persistence.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -55,7 +56,8 @@ namespace MongoStandIn
                 while (true)
                 {
                     TcpClient client = listener.AcceptTcpClient();
-                    Task.Run(() => Serve(client));
+                    // a thread of its own per connection, so that many connections do not starve the pool
+                    Task.Factory.StartNew(() => Serve(client), TaskCreationOptions.LongRunning);
                 }
             }
             catch (SocketException)
@@ -99,11 +101,10 @@ namespace MongoStandIn
             int nameEnd = Array.IndexOf(body, (byte)0, 4);
             string fullName = Encoding.UTF8.GetString(body, 4, nameEnd - 4);
             BsonDocument command = ReadDocument(body, nameEnd + 9);
-            BsonDocument reply = Run(fullName.Substring(0, fullName.IndexOf('.')), command);
             var payload = new MemoryStream();
             payload.Write(new byte[16]); // flags, cursor id, starting from
             payload.Write(BitConverter.GetBytes(1));
-            payload.Write(reply.ToBson());
+            payload.Write(Run(fullName.Substring(0, fullName.IndexOf('.')), command));
             return Message(requestId, OP_REPLY, payload.ToArray());
         }
 
@@ -137,10 +138,9 @@ namespace MongoStandIn
                 }
             }
             command.AddRange(sequences);
-            BsonDocument reply = Run(command["$db"].AsString, command);
             var payload = new MemoryStream();
             payload.Write(new byte[5]); // flags, section kind 0
-            payload.Write(reply.ToBson());
+            payload.Write(Run(command["$db"].AsString, command));
             return Message(requestId, OP_MSG, payload.ToArray());
         }
 
@@ -160,52 +160,60 @@ namespace MongoStandIn
             return message.ToArray();
         }
 
-        private BsonDocument Run(string database, BsonDocument command)
+        // Runs the command and serializes its reply, which can hold stored documents, in one lock.
+        private byte[] Run(string database, BsonDocument command)
+        {
+            lock (collections)
+            {
+                return RunCommand(database, command).ToBson();
+            }
+        }
+
+        private BsonDocument RunCommand(string database, BsonDocument command)
         {
             string name = command.GetElement(0).Name;
             string ns = database + "." + command[0];
-            lock (collections)
+            try
             {
-                try
+                switch (name)
                 {
-                    switch (name)
-                    {
-                        case "hello":
-                        case "isMaster":
-                        case "ismaster":
-                            return Ok(new BsonDocument
-                            {
-                                { "ismaster", true },
-                                { "isWritablePrimary", true },
-                                { "helloOk", true },
-                                { "maxBsonObjectSize", 16 * 1024 * 1024 },
-                                { "maxMessageSizeBytes", 48000000 },
-                                { "maxWriteBatchSize", 100000 },
-                                { "localTime", DateTime.UtcNow },
-                                { "minWireVersion", 0 },
-                                { "maxWireVersion", 21 }
-                            });
-                        case "getLastError":
-                            return Ok(new BsonDocument());
-                        case "find":
-                            return Find(ns, command);
-                        case "insert":
-                            Collection(ns).AddRange(command["documents"].AsBsonArray.Select(d => d.AsBsonDocument));
-                            return Ok(new BsonDocument("n", command["documents"].AsBsonArray.Count));
-                        case "update":
-                            return Update(Collection(ns), command["updates"].AsBsonArray);
-                        case "delete":
-                            return Delete(Collection(ns), command["deletes"].AsBsonArray);
-                        case "aggregate":
-                            return Aggregate(ns, command["pipeline"].AsBsonArray);
-                        default:
-                            throw new NotSupportedException("no such command: '" + name + "'");
-                    }
+                    case "hello":
+                    case "isMaster":
+                    case "ismaster":
+                        return Ok(new BsonDocument
+                        {
+                            { "ismaster", true },
+                            { "isWritablePrimary", true },
+                            { "helloOk", true },
+                            { "maxBsonObjectSize", 16 * 1024 * 1024 },
+                            { "maxMessageSizeBytes", 48000000 },
+                            { "maxWriteBatchSize", 100000 },
+                            { "localTime", DateTime.UtcNow },
+                            { "minWireVersion", 0 },
+                            { "maxWireVersion", 21 }
+                        });
+                    case "getLastError":
+                        return Ok(new BsonDocument());
+                    case "find":
+                        return Find(ns, command);
+                    case "insert":
+                        Collection(ns).AddRange(command["documents"].AsBsonArray.Select(d => d.AsBsonDocument));
+                        return Ok(new BsonDocument("n", command["documents"].AsBsonArray.Count));
+                    case "update":
+                        return Update(Collection(ns), command["updates"].AsBsonArray);
+                    case "findAndModify":
+                        return FindAndModify(Collection(ns), command);
+                    case "delete":
+                        return Delete(Collection(ns), command["deletes"].AsBsonArray);
+                    case "aggregate":
+                        return Aggregate(ns, command["pipeline"].AsBsonArray);
+                    default:
+                        throw new NotSupportedException("no such command: '" + name + "'");
                 }
-                catch (NotSupportedException ex)
-                {
-                    return new BsonDocument { { "ok", 0 }, { "errmsg", ex.Message }, { "code", 59 } };
-                }
+            }
+            catch (NotSupportedException ex)
+            {
+                return new BsonDocument { { "ok", 0 }, { "errmsg", ex.Message }, { "code", 59 } };
             }
         }
 
@@ -235,7 +243,8 @@ namespace MongoStandIn
             return documents;
         }
 
-        // Every field of the filter must equal the document's field; a missing field is null.
+        // Every field of the filter must equal the document's field (a missing field is null), or
+        // be an array with an element that matches its $elemMatch.
         private static bool Matches(BsonDocument document, BsonDocument filter)
         {
             return filter.All(f =>
@@ -246,6 +255,10 @@ namespace MongoStandIn
                 }
                 if (f.Value is BsonDocument operation && operation.ElementCount > 0 && operation.GetElement(0).Name.StartsWith("$"))
                 {
+                    if (operation.GetElement(0).Name == "$elemMatch")
+                    {
+                        return ElementMatching(document, f.Name, operation[0].AsBsonDocument) != null;
+                    }
                     throw new NotSupportedException("unsupported filter operator: " + operation.GetElement(0).Name);
                 }
                 return document.GetValue(f.Name, BsonNull.Value).Equals(f.Value);
@@ -260,6 +273,26 @@ namespace MongoStandIn
             return Cursor(ns, limit > 0 ? found.Take(limit) : found);
         }
 
+        private static BsonDocument ElementMatching(BsonDocument document, string arrayName, BsonDocument condition)
+        {
+            return document.GetValue(arrayName, BsonNull.Value) is BsonArray items
+                ? items.OfType<BsonDocument>().FirstOrDefault(item => Matches(item, condition))
+                : null;
+        }
+
+        private static BsonArray ArrayField(BsonDocument document, string name)
+        {
+            if (!document.Contains(name))
+            {
+                document[name] = new BsonArray();
+            }
+            if (!document[name].IsBsonArray)
+            {
+                throw new NotSupportedException("the field '" + name + "' must be an array");
+            }
+            return document[name].AsBsonArray;
+        }
+
         private static BsonDocument Update(List<BsonDocument> documents, BsonArray updates)
         {
             int matched = 0;
@@ -270,32 +303,82 @@ namespace MongoStandIn
                 foreach (BsonDocument document in update.GetValue("multi", false).ToBoolean() ? found.ToList() : found.Take(1).ToList())
                 {
                     BsonDocument before = document.DeepClone().AsBsonDocument;
-                    foreach (BsonElement operation in update["u"].AsBsonDocument)
-                    {
-                        foreach (BsonElement field in operation.Value.AsBsonDocument)
-                        {
-                            if (operation.Name == "$set")
-                            {
-                                document[field.Name] = field.Value;
-                            }
-                            else if (operation.Name == "$inc")
-                            {
-                                BsonValue current = document.GetValue(field.Name, 0);
-                                document[field.Name] = current.IsInt32 && field.Value.IsInt32
-                                    ? (BsonValue)(current.AsInt32 + field.Value.AsInt32)
-                                    : current.ToInt64() + field.Value.ToInt64();
-                            }
-                            else
-                            {
-                                throw new NotSupportedException("unsupported update operator: " + operation.Name);
-                            }
-                        }
-                    }
+                    Apply(document, update["q"].AsBsonDocument, update["u"].AsBsonDocument);
                     matched++;
                     modified += document.Equals(before) ? 0 : 1;
                 }
             }
             return Ok(new BsonDocument { { "n", matched }, { "nModified", modified } });
+        }
+
+        // "Array.$.Field" names the field of the array element that the filter's $elemMatch matched.
+        private static void Apply(BsonDocument document, BsonDocument filter, BsonDocument update)
+        {
+            foreach (BsonElement operation in update)
+            {
+                foreach (BsonElement field in operation.Value.AsBsonDocument)
+                {
+                    BsonDocument target = document;
+                    string name = field.Name;
+                    int positional = name.IndexOf(".$.");
+                    if (positional > 0)
+                    {
+                        string arrayName = name.Substring(0, positional);
+                        target = ElementMatching(document, arrayName, filter[arrayName]["$elemMatch"].AsBsonDocument);
+                        name = name.Substring(positional + 3);
+                    }
+                    if (operation.Name == "$set")
+                    {
+                        target[name] = field.Value;
+                    }
+                    else if (operation.Name == "$inc")
+                    {
+                        BsonValue current = target.GetValue(name, 0);
+                        target[name] = current.IsInt32 && field.Value.IsInt32
+                            ? (BsonValue)(current.AsInt32 + field.Value.AsInt32)
+                            : current.ToInt64() + field.Value.ToInt64();
+                    }
+                    else if (operation.Name == "$push")
+                    {
+                        ArrayField(target, name).Add(field.Value);
+                    }
+                    else if (operation.Name == "$pull")
+                    {
+                        BsonArray items = ArrayField(target, name);
+                        foreach (BsonDocument item in items.OfType<BsonDocument>().Where(i => Matches(i, field.Value.AsBsonDocument)).ToList())
+                        {
+                            items.Remove(item);
+                        }
+                    }
+                    else
+                    {
+                        throw new NotSupportedException("unsupported update operator: " + operation.Name);
+                    }
+                }
+            }
+        }
+
+        // Updates the first matching document, or with upsert a new one made of the filter's
+        // fields, and answers it as it is after the update when "new" is set, else as it was.
+        private static BsonDocument FindAndModify(List<BsonDocument> documents, BsonDocument command)
+        {
+            BsonDocument filter = command.GetValue("query", new BsonDocument()).AsBsonDocument;
+            BsonDocument document = documents.FirstOrDefault(d => Matches(d, filter));
+            BsonValue before = document == null ? BsonNull.Value : document.DeepClone();
+            if (document == null && command.GetValue("upsert", false).ToBoolean())
+            {
+                document = new BsonDocument("_id", ObjectId.GenerateNewId()).Merge(filter);
+                documents.Add(document);
+            }
+            if (document != null)
+            {
+                Apply(document, filter, command["update"].AsBsonDocument);
+            }
+            return Ok(new BsonDocument
+            {
+                { "lastErrorObject", new BsonDocument { { "n", document == null ? 0 : 1 }, { "updatedExisting", !before.IsBsonNull } } },
+                { "value", command.GetValue("new", false).ToBoolean() && document != null ? document : before }
+            });
         }
 
         private static BsonDocument Delete(List<BsonDocument> documents, BsonArray deletes)
