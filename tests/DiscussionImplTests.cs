@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -296,7 +297,7 @@ namespace DiscussionTests
             Assert.NotNull(impl.GetComment(id, nested.CommentId).Created);
             Assert.Null(impl.AddComment(-1, new Comment()));
 
-            var added = new System.Collections.Concurrent.ConcurrentBag<Comment>();
+            var added = new ConcurrentBag<Comment>();
             Host.Concurrently(8, 4, n => added.Add(impl.AddComment(id, new Comment { ReplyId = n % 2 == 0 ? null : top.CommentId })));
             Assert.Equal(32, Host.Ids(added).Distinct().Count());
             Assert.Equal(17, impl.GetDiscussion(id).NbComments);
@@ -319,7 +320,7 @@ namespace DiscussionTests
             Assert.Throws<UnauthorizedAccessException>(() => other.EditComment(id, comment.CommentId, "not mine"));
             Assert.Equal("edited", impl.GetComment(id, comment.CommentId).Content);
 
-            var added = new System.Collections.Concurrent.ConcurrentBag<Comment>();
+            var added = new ConcurrentBag<Comment>();
             Host.Concurrently(4, 5, n =>
             {
                 if (n % 2 == 0)
