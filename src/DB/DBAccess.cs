@@ -199,11 +199,11 @@ namespace GALLANIX.Util.Discussion.DB
 			int currDepth = 0;
 
 			// in queue, hold a comment object and a index for the current depth
-			var stack = new Queue<QueueElement>();
-			stack.Enqueue(new QueueElement() { Node = comment, Level = currDepth });
-			while (stack.Count > 0)
+			var queue = new Queue<QueueElement>();
+			queue.Enqueue(new QueueElement() { Node = comment, Level = currDepth });
+			while (queue.Count > 0)
 			{
-				var dequeued = stack.Dequeue();
+				var dequeued = queue.Dequeue();
 				currDepth = dequeued.Level + 1;
 				// The queue is processed in level order, so the first node past the depth limit
 				// means every remaining node is at least that deep and the walk can stop.
@@ -218,7 +218,7 @@ namespace GALLANIX.Util.Discussion.DB
 				var repliesPage = repliesForComment.Take(nbReplies).ToList();
 				foreach (var reply in repliesPage)
 				{
-					stack.Enqueue(new QueueElement { Node = reply, Level = (dequeued.Level + 1) });
+					queue.Enqueue(new QueueElement { Node = reply, Level = (dequeued.Level + 1) });
 				}
 				// Replies is set even when the page is empty, so a visited node always gets a
 				// non-null (possibly empty) list, while nodes below the depth limit keep whatever
