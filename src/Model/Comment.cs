@@ -42,7 +42,7 @@ namespace GALLANIX.Util.Discussion.Model
             if (comment.replies != null && comment.replies.Count > 0)
             {
                 var repliesComments = comment.replies.Select(c => new Comment(c, loggedInUserInfo));
-                this.Replies = (ICollection<Comment>)repliesComments.ToList();
+                this.Replies = repliesComments.ToList();
             }
         }
 
